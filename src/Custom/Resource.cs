@@ -8,6 +8,24 @@ namespace NinjaTrader.Custom {
     // with the /str option, or rebuild your VS project.
     public partial class Resource {
         
+        private static global::System.Resources.ResourceManager resourceMan;
+        
+        // Left null, so each lookup uses the current UI culture.
+        private static global::System.Globalization.CultureInfo resourceCulture;
+        
+        /// <summary>
+        ///   Returns the cached ResourceManager instance used by this class.
+        /// </summary>
+        internal static global::System.Resources.ResourceManager ResourceManager {
+            get {
+                if (object.ReferenceEquals(resourceMan, null)) {
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("NinjaTrader.Custom.Resource", typeof(Resource).Assembly);
+                    resourceMan = temp;
+                }
+                return resourceMan;
+            }
+        }
+        
         /// <summary>
         ///   Looks up a localized string similar to Trend Line Broken.
         /// </summary>
