@@ -72,7 +72,7 @@ namespace NinjaTrader.Cbi
         public List<Order> Orders { get; } = new List<Order>();
         public List<Position> Positions { get; } = new List<Position>();
 
-        // Executions come only from the host's part: the stand-in fills nothing itself.
+        // The stand-in fills no order, so nothing raises this event.
 #pragma warning disable 0067
         public event EventHandler<ExecutionEventArgs> ExecutionUpdate;
 #pragma warning restore 0067
