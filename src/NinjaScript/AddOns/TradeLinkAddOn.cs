@@ -61,15 +61,17 @@ namespace NinjaTrader.NinjaScript.AddOns
         protected override void OnWindowDestroyed(Window window)
         {
             var destroyedControlCenter = window as ControlCenter;
-            // A window that is not a Control Center, or a call made when no item was ever added,
-            // leaves everything untouched.
-            if (destroyedControlCenter == null || menuItem == null)
+            // A window that is not a Control Center leaves everything untouched.
+            if (destroyedControlCenter == null)
                 return;
 
             // The removal is queued on the dispatcher of the window being destroyed, so it runs
-            // after any pending insert queued on that same dispatcher.
+            // after any pending insert queued on that same dispatcher. Only there is it known
+            // whether an item was added; when none was, everything is left untouched.
             destroyedControlCenter.Dispatcher.InvokeAsync(() =>
             {
+                if (menuItem == null)
+                    return;
                 var newMenu = destroyedControlCenter.FindFirst("ControlCenterMenuItemNew") as NTMenuItem;
                 if (newMenu != null)
                     newMenu.Items.Remove(menuItem);

@@ -306,12 +306,14 @@ namespace NinjaTrader.NinjaScript.AddOns
                 return;
 
             var ack = new Dictionary<string, object>();
-            // A close command that names another record is acknowledged as refused instead of
-            // being left unanswered. A command with no record id closes whatever is active.
-            if (!string.IsNullOrWhiteSpace(commandRecordId) && !string.Equals(commandRecordId, activeRecordId, StringComparison.OrdinalIgnoreCase))
+            // A close command that names another record, or that comes while the position is
+            // already flat, is acknowledged as refused instead of being left unanswered behind a
+            // modal warning. A command with no record id closes whatever is active.
+            bool flat = IsFlat();
+            if (flat || (!string.IsNullOrWhiteSpace(commandRecordId) && !string.Equals(commandRecordId, activeRecordId, StringComparison.OrdinalIgnoreCase)))
             {
                 ack["ok"] = false;
-                ack["message"] = "Close command ignored because it did not match the active TradeLink record.";
+                ack["message"] = flat ? "Close command ignored because the position is already flat." : "Close command ignored because it did not match the active TradeLink record.";
                 ack["active_record_id"] = activeRecordId;
                 await PostJsonAsync("/api/nt/commands/" + Uri.EscapeDataString(commandId) + "/ack", ack);
                 return;
@@ -364,6 +366,10 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         private void RefreshAccounts()
         {
+            // The list is left alone while the user has it open, so the timer does not reset the
+            // choice being made.
+            if (accountBox.IsDropDownOpen)
+                return;
             string current = SelectedAccountName();
             accountBox.Items.Clear();
 
@@ -469,10 +475,12 @@ namespace NinjaTrader.NinjaScript.AddOns
                 if (!marketInstrument.Dispatcher.HasShutdownStarted)
                 {
                     // The market-data handler is attached on the instrument's own dispatcher,
-                    // where NinjaTrader expects market-data subscriptions to be made.
+                    // where NinjaTrader expects market-data subscriptions to be made. The
+                    // instrument is copied to a local, as the field may change before this runs.
+                    var subscribed = marketInstrument;
                     marketInstrument.Dispatcher.InvokeAsync(delegate
                     {
-                        marketInstrument.MarketData.Update += OnMarketData;
+                        subscribed.MarketData.Update += OnMarketData;
                     });
                 }
                 // Immediate snapshot so bridge status does not show null right after the instrument changes.
@@ -677,6 +685,21 @@ namespace NinjaTrader.NinjaScript.AddOns
                     return;
                 }
 
+                // The ATM template name and the confirmation are asked for before anything is
+                // stored, so an empty name or Cancel leaves the previous record as it was.
+                string requestedMode = modeBox.SelectedItem == null ? "Tick bracket (OCO)" : modeBox.SelectedItem.ToString();
+                if (requestedMode == "ATM template")
+                {
+                    if (string.IsNullOrWhiteSpace(atmBox.Text))
+                    {
+                        Warn("Select an ATM template name.");
+                        return;
+                    }
+                    MessageBoxResult atmResult = MessageBox.Show("ATM template mode uses the saved NinjaTrader ATM template values. The Stop ticks and Target ticks boxes in this window will not override that template. Continue?", "TradeLink ATM template", MessageBoxButton.OKCancel, MessageBoxImage.Information);
+                    if (atmResult != MessageBoxResult.OK)
+                        return;
+                }
+
                 // These values are only stored after every input is valid, so a rejected submit
                 // leaves the previous record's state as it was.
                 activeStopTicks = stopTicks;
@@ -697,7 +720,6 @@ namespace NinjaTrader.NinjaScript.AddOns
                 bridgeUrlSnapshot = CleanBridgeUrl();
                 protectedOcoIds.Clear();
                 completedOcoIds.Clear();
-                string requestedMode = modeBox.SelectedItem == null ? "Tick bracket (OCO)" : modeBox.SelectedItem.ToString();
                 activeEntryMode = requestedMode;
                 activeAccountName = activeAccount == null ? string.Empty : activeAccount.Name;
                 activeInstrumentFullName = activeInstrument == null ? instrumentBox.Text.Trim() : activeInstrument.FullName;
@@ -707,9 +729,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // SellShort is used so a sell always opens a short, and the bracket later closes
                 // it with BuyToCover.
                 OrderAction action = side == "BUY" ? OrderAction.Buy : OrderAction.SellShort;
-                // The order is created here but submitted only at the end of the chosen mode
-                // branch. An early return, such as a missing template or Cancel, leaves it created
-                // but never submitted.
+                // The order is created here and submitted at the end of the chosen mode branch.
                 Order order = activeAccount.CreateOrder(activeInstrument, action, OrderType.Market, OrderEntry.Manual, TimeInForce.Day, qty, 0, 0, string.Empty, "Entry", Globals.MaxDate, null);
                 // The entry is captured before submit so the first fill event can already match it
                 // by reference.
@@ -718,15 +738,6 @@ namespace NinjaTrader.NinjaScript.AddOns
                 if (requestedMode == "ATM template")
                 {
                     string atmTemplate = activeAtmTemplate;
-                    if (string.IsNullOrWhiteSpace(atmTemplate))
-                    {
-                        Warn("Select an ATM template name.");
-                        return;
-                    }
-                    MessageBoxResult atmResult = MessageBox.Show("ATM template mode uses the saved NinjaTrader ATM template values. The Stop ticks and Target ticks boxes in this window will not override that template. Continue?", "TradeLink ATM template", MessageBoxButton.OKCancel, MessageBoxImage.Information);
-                    if (atmResult != MessageBoxResult.OK)
-                        return;
-
                     // The ATM strategy places its own stop and target, so there is no bracket
                     // pending for ResetSync to wait on.
                     activeEntryProtectionPending = false;
@@ -781,7 +792,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                 lastNtExitAt = DateTime.MinValue;
                 activeFlatEventSent = false;
                 // The flat flag is cleared before flattening so the next flat position update
-                // sends the close event.
+                // sends the close event. The brackets count as complete, so the flatten's cancels
+                // of their legs are not read as lost protection.
+                completedOcoIds.UnionWith(protectedOcoIds);
                 activeAccount.Flatten(new[] { activeInstrument });
                     SetStatus("Close submitted; waiting for NT flat confirmation before closing matching TradeLink hedges");
             }
@@ -865,6 +878,11 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // Sync should not claim under-filled live brackets or unrelated NinjaTrader activity.
                 // Only send a close event after NinjaTrader confirms the selected instrument is flat.
                 if (activeInstrument != null && !string.Equals(e.Position.Instrument.FullName, activeInstrument.FullName, StringComparison.OrdinalIgnoreCase))
+                    return;
+                // Every account's updates reach this handler, so another account going flat on
+                // the same instrument is not taken for the active record's close.
+                var account = sender as Account;
+                if (activeAccount != null && account != null && !string.Equals(account.Name, activeAccount.Name, StringComparison.OrdinalIgnoreCase))
                     return;
                 // Either a Flat market position or a zero quantity counts as flat, matching the
                 // test used in IsFlat.
@@ -981,9 +999,14 @@ namespace NinjaTrader.NinjaScript.AddOns
                 string atmTargetType;
                 bool captured = TryCaptureWorkingStopTarget(out atmStop, out atmTarget, out atmTargetType);
                 // With an MIT target required, the ATM path sends no fill event until working MIT
-                // target and stop orders are seen. A later order or execution update retries,
-                // since the sent flag is still false.
-                if (activeRequireMitTarget && (!captured || !IsMitName(atmTargetType)))
+                // target and stop orders are seen. Until both work, OnOrderUpdate retries as each
+                // ATM order reports working, since the sent flag is still false.
+                if (activeRequireMitTarget && !captured)
+                {
+                    SetStatus("Entry filled; waiting for the ATM stop and target orders to work");
+                    return;
+                }
+                if (activeRequireMitTarget && !IsMitName(atmTargetType))
                 {
                     Warn("MIT target order is recommended for Sync mode. The selected target order type could not be confirmed as MIT.");
                     return;
@@ -1096,6 +1119,11 @@ namespace NinjaTrader.NinjaScript.AddOns
                     }
                     return;
                 }
+
+                // An ATM entry fills before the template places its stop and target, so the fill
+                // event is retried as each of them reports working.
+                if (order.OrderState == OrderState.Working && !activeEntryFillEventSent && activeEntryOrder != null && activeEntryOrder.OrderState == OrderState.Filled && string.Equals(activeEntryMode, "ATM template", StringComparison.OrdinalIgnoreCase))
+                    HandleEntryFill(activeEntryOrder, activeEntryOrder.AverageFillPrice, activeEntryOrder.Filled, "order_update");
 
                 if (!IsProtectiveOrder(order))
                     return;
@@ -1267,7 +1295,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                 return ocoRecordIds[oco];
             if (order != null && !string.IsNullOrWhiteSpace(order.OrderId) && orderRecordIds.ContainsKey(order.OrderId))
                 return orderRecordIds[order.OrderId];
-            return activeRecordId;
+            // An unmapped order falls back to the active record only in its account and
+            // instrument, so another window's bracket exit is not reported under this record.
+            return MatchesActiveOrderContext(order) ? activeRecordId : string.Empty;
         }
 
         private bool MatchesActiveOrderContext(Order order)
@@ -1333,6 +1363,9 @@ namespace NinjaTrader.NinjaScript.AddOns
             {
                 isFlatteningForProtection = true;
                 SetStatus(reason + " Flatten submitted.");
+                // The flatten cancels the remaining bracket legs; marking the brackets complete
+                // keeps those cancels from flattening again.
+                completedOcoIds.UnionWith(protectedOcoIds);
                 activeAccount.Flatten(new[] { activeInstrument });
                 PostJsonAsync("/api/nt/events", BuildEntryPayload("protection_failed_flatten_submitted", "", 0, 0, 0, 0, reason, null));
             }
