@@ -259,8 +259,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         private void OnDispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
-            string message = "Unhandled AddOn error: " + ExceptionMessage(e.Exception);
-            SetStatus(message);
+            SetStatus("Unhandled AddOn error: " + ExceptionMessage(e.Exception));
             // The error is marked handled so a UI exception in the add-on shows in the status line
             // instead of ending the dispatcher.
             e.Handled = true;
@@ -737,11 +736,10 @@ namespace NinjaTrader.NinjaScript.AddOns
 
                 if (requestedMode == "ATM template")
                 {
-                    string atmTemplate = activeAtmTemplate;
                     // The ATM strategy places its own stop and target, so there is no bracket
                     // pending for ResetSync to wait on.
                     activeEntryProtectionPending = false;
-                    AtmStrategy.StartAtmStrategy(atmTemplate, order);
+                    AtmStrategy.StartAtmStrategy(activeAtmTemplate, order);
                     PostJsonAsync("/api/nt/events", BuildEntryPayload("entry_submitted", side, qty, 0, 0, 0, "ATM template", null));
                     SetStatus("ATM entry submitted");
                     return;
@@ -1626,16 +1624,15 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         private void Warn(string text)
         {
-            string message = text;
             // The message is re-posted to the UI thread because NT event handlers call Warn from
             // their own threads.
             if (!Dispatcher.CheckAccess())
             {
-                Dispatcher.BeginInvoke(new Action(() => Warn(message)));
+                Dispatcher.BeginInvoke(new Action(() => Warn(text)));
                 return;
             }
-            SetStatus(message);
-            MessageBox.Show(message, "TradeLink", MessageBoxButton.OK, MessageBoxImage.Warning);
+            SetStatus(text);
+            MessageBox.Show(text, "TradeLink", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 }
