@@ -761,7 +761,6 @@ namespace NinjaTrader.NinjaScript.AddOns
             {
                 isBusy = false;
             }
-
         }
 
         private void ClosePosition()
@@ -794,7 +793,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 // of their legs are not read as lost protection.
                 completedOcoIds.UnionWith(protectedOcoIds);
                 activeAccount.Flatten(new[] { activeInstrument });
-                    SetStatus("Close submitted; waiting for NT flat confirmation before closing matching TradeLink hedges");
+                SetStatus("Close submitted; waiting for NT flat confirmation before closing matching TradeLink hedges");
             }
             catch (Exception ex)
             {
